@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WF6000MultiDownLoader
+{
+    public partial class App : Application
+    {
+    }
+}
