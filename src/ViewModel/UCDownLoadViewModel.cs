@@ -69,8 +69,8 @@ namespace WF6000MultiDownLoader.ViewModel
         /// </summary>
         private byte[] zero_addr = new byte[8] { 0, 0, 0, 0, 0, 0, 0, 0 };
         /// <summary>
-        /// Set by the Start button while a run is active so that download() stops waiting in
-        /// WaitAny on the XMODEM completion handle.
+        /// Set by the Start button while a run is active so that download() and maskrom_download()
+        /// stop waiting in WaitAny on the XMODEM completion handle.
         /// </summary>
         public ManualResetEvent stopEvent = new ManualResetEvent(false);
 
@@ -221,6 +221,7 @@ namespace WF6000MultiDownLoader.ViewModel
         {
             SerialPort _serialPort = _dm_serialPort.Get_SerialPort();
             this.total_size = _Si.FWImage.Length;
+            stopEvent.Reset();
             try
             {
                 while (!_stop)
@@ -332,7 +333,13 @@ namespace WF6000MultiDownLoader.ViewModel
 
                     _xmodem_sender.Start(_serialPort, _Si.FWImage, XModem_Sender.enXMODEM_TRANS_SIZE_TYPE.e1024, new XModem_Sender.ProgressCallback(ProgressCallback),
                                     new XModem_Sender.DebugMessageCallback(DebugMessageCallback), downloadcomplete);
-                    downloadcomplete.WaitOne();
+                    WaitHandle.WaitAny(new WaitHandle[] { stopEvent, downloadcomplete });
+                    if (_stop)
+                    {
+                        _xmodem_sender.Stop();
+                        throw new EndOfStreamException("User Cancle");
+                    }
+                    downloadcomplete.Dispose();
 
                     // Restarts the device so the new firmware runs; the loop then prompts for the
                     // next power reset.
@@ -432,8 +439,12 @@ namespace WF6000MultiDownLoader.ViewModel
                         if (_stop)
                             throw new Exception("User Cancle");
 
+                        count = 0;
                         while (true)
                         {
+                            if (_stop)
+                                throw new Exception("User Cancle");
+
                             Thread.Sleep(10);
                             _dm_serialPort.Write("\r\r\r\r\r\r\r");
                             string readmessage = _dm_serialPort.ReadLine(1000);
@@ -444,11 +455,13 @@ namespace WF6000MultiDownLoader.ViewModel
                             }
                             if (readmessage.Contains("inc>"))
                             {
-                                // Gives up after four more "inc>" replies; a device that never
-                                // answers either prompt keeps this loop going.
+                                // Gives up after four more "inc>" replies, or after more than
+                                // ten replies with neither prompt.
                                 if (try_count-- == 0)
                                     break;
                             }
+                            else if (++count > 10)
+                                break;
                         }
 
                         if (!bBankMode)
