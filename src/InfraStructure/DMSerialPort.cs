@@ -267,7 +267,7 @@ namespace WF6000MultiDownLoader.InfraStructure
 
                     lock (_received_data_list_lock)
                     {
-                        _received_data_list.Add(new Received_Data(buffer, (int)length));
+                        _received_data_list.Add(new Received_Data(buffer, length));
 
                         if (OnReceivedBytes != null)
                             OnReceivedBytes(buffer, 0, length);

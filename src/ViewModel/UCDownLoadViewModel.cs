@@ -204,7 +204,7 @@ namespace WF6000MultiDownLoader.ViewModel
             Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
                 //Progressbar
-                xProgressbar.Value = (double)sentsize / (double)total_size * 100.0d;
+                xProgressbar.Value = (double)sentsize / total_size * 100.0d;
             }));
         }
 
@@ -242,8 +242,7 @@ namespace WF6000MultiDownLoader.ViewModel
                     _serialPort.ReadTimeout = 5;
                     _serialPort.NewLine = "> ";
                     _serialPort.DiscardInBuffer();
-                    bool buart3686400 = true;
-                    while (buart3686400 && !_stop)
+                    while (!_stop)
                     {
                         try
                         {
@@ -300,7 +299,7 @@ namespace WF6000MultiDownLoader.ViewModel
                     {
                         try
                         {
-                            ushort c = (ushort)_serialPort.ReadChar();
+                            int c = _serialPort.ReadChar();
                             if (c == 'C')
                             {
                                 _stopWatch.Stop();
@@ -552,7 +551,7 @@ namespace WF6000MultiDownLoader.ViewModel
                     XModem_Sender _xmodem_sender1 = new XModem_Sender();
                     downloadcomplete.Reset();
                     // Progress for the second pass starts after the full first image.
-                    offset_size = (int)this._Si.FWImage.Length;
+                    offset_size = this._Si.FWImage.Length;
                     Thread.Sleep(1000);
 
                     _serialPort.DiscardInBuffer();
